@@ -172,10 +172,9 @@ namespace MayBE.CleanLogLib {
                     keyreg = null;
                 } else {
                     cregstr = value.Trim();
-                    // The capture group keeps the words in the result along with the text between
-                    // them, so "foo bar" gives "", "foo", " ", "bar", "". SearchAll needs every
-                    // piece to appear in the line; empty pieces always match.
-                    keywords = Regex.Split( cregstr, @"(\b\w+\b)" );
+                    // The words alone, so "foo, bar" gives "foo", "bar". SearchAll needs every
+                    // word to appear in the line; empty pieces always match.
+                    keywords = Regex.Split( cregstr, @"\W+" );
                     if( cregstr.Length > 0) {
                         // This uses the search type in force when Keywords is set, so set
                         // SearchType first.
