@@ -303,34 +303,33 @@ namespace MayBE.CleanLogLib {
             reader = new StreamReader(InputStream);
             InputStream.Seek(0, SeekOrigin.Begin);
             currentPosition = read_next_line(reader);
-            long lastseek = 0;
+            long lastseek = 0, beginning_pos = 0;
             // Bisect only when the start time falls after the first timestamp in the file;
             // otherwise reading starts at the top.
             if (currentPosition.HasValue && begin > currentPosition) {
                 long currentseek_pos = 0;
-                long beginning_pos = 0;
                 // The loop ends once a step moves 500 bytes or less.
                 do {
                     lastseek = currentseek_pos;
 
-                    // Past the start time, step back by half the distance to the last position
-                    // known to be earlier, then forward 500 bytes. Before it, step forward by half
-                    // the rest of the file minus 500 and remember the earlier position. With
+                    // At or past the start time, step back by half the distance to the last
+                    // position known to be earlier, then forward 500 bytes. Before it, step forward
+                    // by half the rest of the file minus 500 and remember the earlier position. With
                     // FileSize 10000, the first step goes to 4500.
-                    if (currentPosition > begin)
+                    if (currentPosition >= begin)
                         currentseek_pos -= (currentseek_pos - beginning_pos) / 2 - 500;
                     else {
                         currentseek_pos += (FileSize - currentseek_pos) / 2 - 500;
                         beginning_pos = lastseek;
                     }
 
-                    InputStream.Seek(currentseek_pos, SeekOrigin.Begin);
+                    InputStream.Seek(Math.Max(currentseek_pos, 0L), SeekOrigin.Begin);
                     currentPosition = read_next_line(reader);
                 } while (Math.Abs(currentseek_pos - lastseek) > 500);
             }
-            // Backing up 500 more bytes lands before the start line. Process then drops the cut
-            // line, which has no timestamp, and the earlier lines by date.
-            InputStream.Seek(Math.Max(lastseek - 500, 0L), SeekOrigin.Begin);
+            // Read from the last position known to be earlier than the start time. Process then
+            // drops the cut line, which has no timestamp, and the earlier lines by date.
+            InputStream.Seek(Math.Max(beginning_pos, 0L), SeekOrigin.Begin);
 
         }
         DateTime? read_next_line(StreamReader reader) {
