@@ -114,10 +114,10 @@ public class CleanLogFileTests {
     public void StartsLateAndWritesWhatAReadFromTheTopKeeps(int count, int perSecond, int begin, int end) {
         List<string> log = Generated(count, perSecond);
         var expected = log.Where(l => l.StartsWith("(") && int.Parse(l.Substring(1, 10)) - 1165944000 is var s && s >= begin && s <= end)
-                          .Select(l => l.Substring(12));
+                          .Select(l => l.Substring(12)).ToList();
         var result = Run(log, begin, end, c => c.AddType(CleanLogFile.LineType.Say));
         Assert.Equal(expected, result.lines);
-        Assert.Equal(expected.Count(), result.count);
+        Assert.Equal(expected.Count, result.count);
     }
 
     [Fact]
