@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.IO;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace MayBE.CleanLogLib {
@@ -162,7 +163,7 @@ namespace MayBE.CleanLogLib {
 
             get {
                 StringBuilder retval = new StringBuilder();
-                foreach( string word in keywords )
+                foreach( string word in keywords ?? new string[0] )
                     retval.Append(word + " ");
                 return retval.ToString().Trim();
             }
@@ -248,7 +249,7 @@ namespace MayBE.CleanLogLib {
                 // Lines without a timestamp are dropped.
                 if (!m.Success) continue;
                 // m.Groups[1..5] -> day month dayofmonth timeofday year
-                DateTime t = DateTime.Parse(m.Result("$1, $3 $2 $5 $4"));
+                DateTime t = DateTime.Parse(m.Result("$1, $3 $2 $5 $4"), CultureInfo.InvariantCulture);
                 // Stops at the first line after end, taking the log to be in time order. Abort
                 // only takes effect at a timestamped line.
                 if (t > end || stop_processing) break; // Out of date range...
@@ -343,7 +344,7 @@ namespace MayBE.CleanLogLib {
                 if (m.Success) break;
             }
             return (m == null || !m.Success) ? (DateTime?)null :
-            DateTime.Parse(m.Result("$1, $3 $2 $5 $4"));
+            DateTime.Parse(m.Result("$1, $3 $2 $5 $4"), CultureInfo.InvariantCulture);
 
         }
         /* Other bits and pieces */
@@ -367,8 +368,10 @@ namespace MayBE.CleanLogLib {
         private void Dispose(bool disposing) {
             if (!disposed) {
                 if (disposing) {
-                    if (from != null) from.Close();
-                    if (to != null) to.Close();
+                    // Standard input and output belong to the process: flushed, not closed.
+                    if (from != null && input != null) from.Close();
+                    if (to != null && output != null) to.Close();
+                    else if (to != null) to.Flush();
                     if (InputStream != null) InputStream.Close();
                 }
             }

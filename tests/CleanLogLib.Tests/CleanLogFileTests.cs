@@ -32,7 +32,7 @@ public class CleanLogFileTests {
 
     [Fact]
     public void CleansLinesInRangeAndStopsAfterEnd() {
-        var (count, lines) = Run(new[] {
+        string[] log = {
             Line(0, @"\aPC -1 Bob:Bob\/a says to the guild, ""too early"""),
             Line(10, @"\aPC -1 Bob:Bob\/a says to the guild, ""hi"""),
             "no stamp says to the guild",
@@ -40,13 +40,23 @@ public class CleanLogFileTests {
             Line(30, @"\aNPC 7 Gnoll:Gnoll\/a says, ""grr"""),
             Line(40, @"You say to the guild, ""too late"""),
             Line(15, @"You say to the guild, ""after the end line"""),
-        }, 10, 30, c => c.AddType(CleanLogFile.LineType.Guild | CleanLogFile.LineType.Sale | CleanLogFile.LineType.NPC));
+        };
+        Action<CleanLogFile> setup = c => c.AddType(CleanLogFile.LineType.Guild | CleanLogFile.LineType.Sale | CleanLogFile.LineType.NPC);
+        var (count, lines) = Run(log, 10, 30, setup);
         Assert.Equal(3, count);
         Assert.Equal(new[] {
             @"[Tue Dec 12 17:20:10 2006] Bob says to the guild, ""hi""",
             @"[Tue Dec 12 17:20:20 2006] Ann bought Rusty Sword for 5 silver.",
             @"[Tue Dec 12 17:20:30 2006] Gnoll says, ""grr""",
         }, lines);
+        // The English timestamps read the same under a culture with other names and calendar.
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try {
+            Assert.Equal(lines, Run(log, 10, 30, setup).lines);
+        } finally {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
