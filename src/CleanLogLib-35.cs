@@ -358,8 +358,7 @@ namespace MayBE.CleanLogLib {
                 if (FileSize > 0) {
                     // Position includes the reader's read-ahead, so this runs ahead of the lines
                     // handled.
-                    long p = InputStream.Position;
-                    return (float)p / (float)FileSize;
+                    return (float)InputStream.Position / FileSize;
                 } else
                     return 1f;
             }
