@@ -294,7 +294,7 @@ namespace MayBE.CleanLogLib {
         // Does NOT WORK WELL on logfiles that are cleaned.  Regex's too agro for 'find the timestamp'
         void SeekToStart() {
             StreamReader reader;
-            DateTime? currentPosition;
+            DateTime? currentTime;
             // Abort if its a file we can't seek within...
             if (InputStream == null || !InputStream.CanSeek) return;
 
@@ -303,11 +303,11 @@ namespace MayBE.CleanLogLib {
             // buffer holds nothing from an old position.
             reader = new StreamReader(InputStream);
             InputStream.Seek(0, SeekOrigin.Begin);
-            currentPosition = read_next_line(reader);
+            currentTime = read_next_line(reader);
             long lastseek = 0, beginning_pos = 0;
             // Bisect only when the start time falls after the first timestamp in the file;
             // otherwise reading starts at the top.
-            if (currentPosition.HasValue && begin > currentPosition) {
+            if (currentTime.HasValue && begin > currentTime) {
                 long currentseek_pos = 0;
                 // The loop ends once a step moves 500 bytes or less.
                 do {
@@ -317,7 +317,7 @@ namespace MayBE.CleanLogLib {
                     // position known to be earlier, then forward 500 bytes. Before it, step forward
                     // by half the rest of the file minus 500 and remember the earlier position. With
                     // FileSize 10000, the first step goes to 4500.
-                    if (currentPosition >= begin)
+                    if (currentTime >= begin)
                         currentseek_pos -= (currentseek_pos - beginning_pos) / 2 - 500;
                     else {
                         currentseek_pos += (FileSize - currentseek_pos) / 2 - 500;
@@ -325,7 +325,7 @@ namespace MayBE.CleanLogLib {
                     }
 
                     InputStream.Seek(Math.Max(currentseek_pos, 0L), SeekOrigin.Begin);
-                    currentPosition = read_next_line(reader);
+                    currentTime = read_next_line(reader);
                 } while (Math.Abs(currentseek_pos - lastseek) > 500);
             }
             // Read from the last position known to be earlier than the start time. Process then
